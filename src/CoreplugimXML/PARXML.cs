@@ -52,10 +52,9 @@ namespace CoreplugimXML
         {
             string version = Path.GetFileNameWithoutExtension(System.Environment.GetCommandLineArgs()[0]);
             fn = System.Environment.GetCommandLineArgs()[0];
-            // Expects a Windows path with a backslash; LastIndexOf returns -1 without one, and
-            // Substring then throws.
-            fn = fn.Substring(0, fn.LastIndexOf('\\'));
-            fn = fn + @"\"+version+"PAR.xml";
+            // The settings file sits in the program's own folder, whatever the path separator.
+            fn = Path.GetDirectoryName(Path.GetFullPath(fn));
+            fn = Path.Combine(fn, version + "PAR.xml");
             return true;
         }
         public bool Read()
