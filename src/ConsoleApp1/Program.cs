@@ -196,10 +196,8 @@ namespace ConsoleApp1
                             if (part.NormPatchRobust) NormPatchRobust(Ws, Hs, ref INPUTS, ref minval, ref maxval);
                             else NormPatch(Ws, Hs, ref INPUTS, ref minval, ref maxval);
                         }
-                        // The input name "img" is fixed here; the configured layer name is not
-                        // passed on.
-                        if (part.INCX == false) Inference(session, "img", Ws, Hs, INPUTS, ref OUTPUTS);
-                        else InferenceCX(session, "img", Ws, Hs, INPUTS, ref OUTPUTS, part.OUTCX);
+                        if (part.INCX == false) Inference(session, Layer1Name, Ws, Hs, INPUTS, ref OUTPUTS);
+                        else InferenceCX(session, Layer1Name, Ws, Hs, INPUTS, ref OUTPUTS, part.OUTCX);
                         if (part.NormPatch) StandPatch(Ws, Hs, minval, maxval, ref OUTPUTS);
                         // A border of one sixth of the patch is discarded on each side, and only
                         // the central part is blended.
