@@ -86,6 +86,12 @@ namespace ConsoleApp1.Tests
             return v.Select(a => mn + mx - a).ToArray();
         }
 
+        // The shipped 48x32 byte sample, as the program reads it.
+        static float[] Sample()
+        {
+            return File.ReadAllBytes(Path.Combine(Bin, "data", "sample.fda")).Skip(12).Select(b => b / 255f).ToArray();
+        }
+
         static float[] Normalized(float[] v)
         {
             float mn = v.Min(), mx = v.Max();
@@ -96,7 +102,7 @@ namespace ConsoleApp1.Tests
         public void ByteImage_OnCpuThreads_IsInvertedOntoInputRange()
         {
             string text = Run(("CPUonly", "true"), ("ONNXCPUThreadNumber", "2"));
-            var v = File.ReadAllBytes(Path.Combine(Bin, "data", "sample.fda")).Skip(12).Select(b => b / 255f).ToArray();
+            var v = Sample();
             Near(Inverted(v), Read(Out, 202, 48, 32));
             Near(Normalized(v).Select(a => -a).ToArray(), Read(Prev, 202, 48, 32));
             Assert.Contains("Output data finalization.", text);
@@ -189,7 +195,7 @@ namespace ConsoleApp1.Tests
             // 140 patches a pass on the 48x32 sample, one line every 7.
             Assert.Equal(60, lines.Length);
             Assert.Contains("Pass 2 of 3 process patch 140 of 140", text);
-            var v = File.ReadAllBytes(Path.Combine(Bin, "data", "sample.fda")).Skip(12).Select(b => b / 255f).ToArray();
+            var v = Sample();
             var expected = Normalized(v).Select(a => -a).ToArray();
             Near(expected, Read(Prev, 202, 48, 32));
             Near(expected, Read(Out, 202, 48, 32));
