@@ -7,12 +7,12 @@ namespace CoreplugimFDA
     {
         /// <summary>
         /// Header: three Int32 values, format code, width, height. Codes 200-204 and 210 are
-        /// accepted; the reader is never closed.
+        /// accepted.
         /// </summary>
         public bool LoadFDA(string fn, ref float[] _IM, ref int WDaTa, ref int HDaTa)
         {
             int i, WHDaTa;
-            BinaryReader br = new BinaryReader(File.Open(fn, FileMode.Open));     // Get the input new volume
+            using BinaryReader br = new BinaryReader(File.Open(fn, FileMode.Open));     // Get the input new volume
             int[] BufferInt = new int[3];
             for (i = 0; i < 3; i++) BufferInt[i] = br.ReadInt32();
             WDaTa = BufferInt[1]; HDaTa = BufferInt[2];

@@ -108,6 +108,12 @@ namespace ConsoleApp1.Tests
             Assert.Contains("Output data finalization.", text);
             Assert.Contains("Operation completed.", text);
             Assert.DoesNotContain("GPU unavailable.", text);
+
+            // The input file is closed once read, so the output can replace it.
+            string fn = Path.Combine(dir, "in.fda");
+            File.Copy(Path.Combine(Bin, "data", "sample.fda"), fn);
+            Assert.DoesNotContain("File access error.", Run(("IN", fn), ("OUT", fn)));
+            Near(Inverted(v), Read(fn, 202, 48, 32));
         }
 
         [Theory]
