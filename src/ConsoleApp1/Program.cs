@@ -38,9 +38,9 @@ namespace ConsoleApp1
             if (fda.LoadFDA(part.fnIN, ref INData, ref WDaTa, ref HDaTa) == false) { Console.WriteLine("Input data wrong format."); return; }
             // Data parameters
             int WHDaTa = WDaTa * HDaTa, WWHDaTa = WHDaTa;
-            // With a complex input, every buffer sized WWHDaTa holds the real plane followed by
-            // the imaginary plane, each WHDaTa long.
-            if (part.INCX) WWHDaTa *= 2;
+            // With a complex input or output, every buffer sized WWHDaTa holds the real plane
+            // followed by the imaginary plane, each WHDaTa long.
+            if (part.INCX || part.OUTCX) WWHDaTa *= 2;
             // Prepare memory for output
             float[] OUTT = new float[WWHDaTa];
             for (x = 0; x < WWHDaTa; x++) OUTT[x] = 0;
@@ -61,11 +61,12 @@ namespace ConsoleApp1
                 return;
             }
             for (x = 0; x < WHDaTa; x++) INData[x] = (INData[x] - INDatamin) / INDatadynamic;
+            // OUTnorm maps a real output back onto the range of the first plane.
+            float OUTmin = INDatamin, OUTdynamic = INDatadynamic;
             if (part.INCX)
             {
                 // The second plane gets its own min and max, so both planes end up in 0..1
-                // independently. This overwrites INDatamin and INDatadynamic, so OUTnorm later
-                // restores the range of this plane, not the first.
+                // independently.
                 INDatamax = INData[WHDaTa];
                 INDatamin = INData[WHDaTa];
                 for (x = WHDaTa; x < WWHDaTa; x++)
@@ -270,7 +271,7 @@ namespace ConsoleApp1
                     float OUTTmin = OUTT[0];
                     // Rescales the output to 0..1, then onto the range the input had before
                     // normalization.
-                    for (x = 0; x < WWHDaTa; x++)
+                    for (x = 0; x < WHDaTa; x++)
                     {
                         if (OUTTmin > OUTT[x]) OUTTmin = OUTT[x];
                         if (OUTTmax < OUTT[x]) OUTTmax = OUTT[x];
@@ -282,7 +283,7 @@ namespace ConsoleApp1
                         return;
                     }
                     for (x = 0; x < WWHDaTa; x++) OUTT[x] = (OUTT[x] - OUTTmin) / OUTTmaxmindynamic;
-                    for (x = 0; x < WWHDaTa; x++) OUTT[x] = INDatamin + OUTT[x] * INDatadynamic;
+                    for (x = 0; x < WWHDaTa; x++) OUTT[x] = OUTmin + OUTT[x] * OUTdynamic;
                 }
                 else
                 {

@@ -161,6 +161,21 @@ namespace ConsoleApp1.Tests
             // Each plane is normalized to 0..1 on its own, negated, then mapped as v * 2 - 1.
             var expected = Normalized(re).Concat(Normalized(im)).Select(a => -a * 2 - 1).ToArray();
             Near(expected, Read(Out, 204, w, h));
+
+            // A real output is mapped onto the range of the real plane alone.
+            Run(("IN", fn), ("INCX", "true"));
+            var o = Read(Out, 202, w, h);
+            Assert.Equal(re.Min(), o.Min(), 1e-4);
+            Assert.Equal(re.Max(), o.Max(), 1e-4);
+        }
+
+        [Fact]
+        public void RealImage_ComplexOutput_WritesBothPlanes()
+        {
+            // The real network output fills the first plane; the second stays 0 before OUTnorm.
+            Run(("OUTCX", "true"));
+            var expected = Normalized(Sample()).Select(a => -a - 0.5f).Concat(Enumerable.Repeat(-0.5f, 48 * 32)).ToArray();
+            Near(expected, Read(Out, 204, 48, 32));
         }
 
         [Fact]
