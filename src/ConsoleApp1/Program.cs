@@ -320,6 +320,7 @@ namespace ConsoleApp1
             // Only the first model output is read, and it is taken as a flat array in row-major
             // order.
             float[] testans = results.First().AsEnumerable<float>().ToArray();
+            results.Dispose();
             for (cpt = 0; cpt < newsize; cpt++)
             {
                 OUT[cpt] = testans[cpt];
@@ -343,6 +344,7 @@ namespace ConsoleApp1
             IDisposableReadOnlyCollection<DisposableNamedOnnxValue> results;
             results = session.Run(inputs);
             float[] testans = results.First().AsEnumerable<float>().ToArray();
+            results.Dispose();
             cpt = 0;
             if (OUTCX)
             {
@@ -477,7 +479,7 @@ namespace ConsoleApp1
             {
                 // Swaps both arrays with the same index so that each x offset stays paired with
                 // its y offset.
-                j = rand.Next(n - i - 1);
+                j = rand.Next(n - i);
                 aux = I[j + i];
                 I[j + i] = I[i];
                 I[i] = aux;

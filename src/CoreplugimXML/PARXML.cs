@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Xml;
 
@@ -133,7 +134,7 @@ namespace CoreplugimXML
         private double GetDoubleFromTagAttribute(XmlDocument doc, string TagName, string AttributeName = "Value")
         {
             double Value = 0.0;
-            double.TryParse(GetStrFromTagAttribute(doc, TagName, AttributeName), out Value);
+            double.TryParse(GetStrFromTagAttribute(doc, TagName, AttributeName), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out Value);
             return Value;
         }
         private bool GetBoolFromTagAttribute(XmlDocument doc, string TagName, string AttributeName = "Value")
