@@ -62,7 +62,7 @@ namespace ConsoleApp1
             }
             for (x = 0; x < WHDaTa; x++) INData[x] = (INData[x] - INDatamin) / INDatadynamic;
             // OUTnorm maps a real output back onto the range of the first plane.
-            float OUTmin = INDatamin, OUTdynamic = INDatadynamic;
+            float INDataminRE = INDatamin, INDatadynamicRE = INDatadynamic;
             if (part.INCX)
             {
                 // The second plane gets its own min and max, so both planes end up in 0..1
@@ -283,7 +283,7 @@ namespace ConsoleApp1
                         return;
                     }
                     for (x = 0; x < WWHDaTa; x++) OUTT[x] = (OUTT[x] - OUTTmin) / OUTTmaxmindynamic;
-                    for (x = 0; x < WWHDaTa; x++) OUTT[x] = OUTmin + OUTT[x] * OUTdynamic;
+                    for (x = 0; x < WWHDaTa; x++) OUTT[x] = INDataminRE + OUTT[x] * INDatadynamicRE;
                 }
                 else
                 {
