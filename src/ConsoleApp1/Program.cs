@@ -95,15 +95,15 @@ namespace ConsoleApp1
             var sessionOptions = new SessionOptions();
             sessionOptions.GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL;
             // A CPU session is built first so that one exists even if CUDA setup throws below.
-            Microsoft.ML.OnnxRuntime.InferenceSession session = new Microsoft.ML.OnnxRuntime.InferenceSession(part.ONNXmodel, sessionOptions);
+            InferenceSession session = new InferenceSession(part.ONNXmodel, sessionOptions);
             if (part.CPUonly == false)
             {
                 try
                 {
                     sessionOptions.ExecutionMode = ExecutionMode.ORT_PARALLEL;
-                    sessionOptions.AppendExecutionProvider_CUDA(0);
+                    sessionOptions.AppendExecutionProvider_CUDA(DeviceId);
                     // On success this replaces the CPU session with a CUDA one on device 0.
-                    session = new Microsoft.ML.OnnxRuntime.InferenceSession(part.ONNXmodel, SessionOptions.MakeSessionOptionWithCudaProvider(DeviceId));
+                    session = new InferenceSession(part.ONNXmodel, SessionOptions.MakeSessionOptionWithCudaProvider(DeviceId));
                 }
                 catch (Exception) { Console.WriteLine("GPU unavailable."); }
             }
@@ -160,7 +160,7 @@ namespace ConsoleApp1
                         // Radial weight 1 - r^2/Ws^2, clamped at 0. Example: Ws=96 gives 1 at the
                         // centre and 0.75 at the middle of an edge, 48 pixels away.
                         CumOUTMask[y * Ws + x] = (((y - Hs / 2) * (y - Hs / 2)) + (x - Ws / 2) * (x - Ws / 2));
-                        CumOUTMask[y * Ws + x] = (float)((Ws * Ws) - CumOUTMask[y * Ws + x]) / (Ws * Ws);
+                        CumOUTMask[y * Ws + x] = ((Ws * Ws) - CumOUTMask[y * Ws + x]) / (Ws * Ws);
                         if (CumOUTMask[y * Ws + x] < 0) CumOUTMask[y * Ws + x] = 0;
                     }
                 // Every pass reuses the same jittered positions; additional passes only add more
@@ -245,7 +245,7 @@ namespace ConsoleApp1
                                 {
                                     float[] newnew1 = new float[WWHDaTa];
                                     for (x = 0; x < WHDaTa; x++) { newnew1[x] = OUTT[x]; if (CumOUT[x] > 0) newnew1[x] /= CumOUT[x]; }
-                                    for (x = +WHDaTa; x < WWHDaTa; x++) { newnew1[x] = OUTT[x]; if (CumOUT[x - WHDaTa] > 0) newnew1[x] /= CumOUT[x - WHDaTa]; }
+                                    for (x = WHDaTa; x < WWHDaTa; x++) { newnew1[x] = OUTT[x]; if (CumOUT[x - WHDaTa] > 0) newnew1[x] /= CumOUT[x - WHDaTa]; }
                                     fda.SaveF2CX(newnew1, WDaTa, HDaTa, part.fnOUTPREV);
                                 }
                             }
@@ -309,14 +309,13 @@ namespace ConsoleApp1
             // square patches.
             var input11 = new DenseTensor<float>(new[] { 1, W, H, 1 });
             for (y = 0; y < H; y++)
-                for (x = 0; x < W; x++) input11[0, y, x] = (float)IN[y * W + x];
+                for (x = 0; x < W; x++) input11[0, y, x] = IN[y * W + x];
 
             var inputs = new List<NamedOnnxValue>
             {
                 NamedOnnxValue.CreateFromTensor(nameLayer1, input11)
             };
-            IDisposableReadOnlyCollection<DisposableNamedOnnxValue> results;
-            results = session.Run(inputs);
+            IDisposableReadOnlyCollection<DisposableNamedOnnxValue> results = session.Run(inputs);
             // Only the first model output is read, and it is taken as a flat array in row-major
             // order.
             float[] testans = results.First().AsEnumerable<float>().ToArray();
@@ -334,15 +333,14 @@ namespace ConsoleApp1
             // from the start of the result.
             var input11 = new DenseTensor<float>(new[] { 2, W, H, 2 });
             for (y = 0; y < H; y++)
-                for (x = 0; x < W; x++) input11[0, y, x, 0] = (float)IN[y * W + x];
+                for (x = 0; x < W; x++) input11[0, y, x, 0] = IN[y * W + x];
             for (y = 0; y < H; y++)
-                for (x = 0; x < W; x++) input11[0, y, x, 1] = (float)IN[newsize + y * W + x];
+                for (x = 0; x < W; x++) input11[0, y, x, 1] = IN[newsize + y * W + x];
             var inputs = new List<NamedOnnxValue>
             {
                 NamedOnnxValue.CreateFromTensor(nameLayer1, input11)
             };
-            IDisposableReadOnlyCollection<DisposableNamedOnnxValue> results;
-            results = session.Run(inputs);
+            IDisposableReadOnlyCollection<DisposableNamedOnnxValue> results = session.Run(inputs);
             float[] testans = results.First().AsEnumerable<float>().ToArray();
             results.Dispose();
             cpt = 0;
@@ -406,9 +404,9 @@ namespace ConsoleApp1
                 int[] Hist = new int[256];
                 for (i = 0; i < 256; i++) Hist[i] = 0;
                 float maxdataold, mindataold, maxdata, mindata, val2;
-                int cpt = 0, sum = 0, idx = 0, val;
+                int sum = 0, idx = 0, val;
                 int ncpt = 0;
-                maxdata = (float)inmax; mindata = (float)inmin;
+                maxdata = inmax; mindata = inmin;
                 for (i = 0; i < newsize; i++)
                 {
                     val2 = coef * (IN[i] - inmin);
@@ -430,7 +428,7 @@ namespace ConsoleApp1
                     {
                         idx++; sum += Hist[idx];
                     }
-                    if (idx > 0) { inmin = mindataold + (idx * (maxdataold - mindataold)) / (float)255; }
+                    if (idx > 0) { inmin = mindataold + (idx * (maxdataold - mindataold)) / 255; }
                 }
                 if (pourc > 0)
                 {
@@ -440,17 +438,17 @@ namespace ConsoleApp1
                     {
                         idx--; sum += Hist[idx];
                     }
-                    if (idx < 255) { inmax = mindataold + (idx * (maxdataold - mindataold)) / (float)(255); }
+                    if (idx < 255) { inmax = mindataold + (idx * (maxdataold - mindataold)) / 255; }
                 }
                 // If both cuts land on the same bin, the range is widened by one bin so that coef
                 // stays finite.
-                if (inmax == inmin) inmax = mindataold + (idx + 1) * (maxdataold - mindataold) / (float)255;
+                if (inmax == inmin) inmax = mindataold + (idx + 1) * (maxdataold - mindataold) / 255;
                 coef = 255f / (inmax - inmin);
             }
             // Apply histogram compression
             for (i = 0; i < newsize; i++)
             {
-                float val = ((coef * (IN[i] - inmin)) / (float)255);
+                float val = ((coef * (IN[i] - inmin)) / 255);
                 // Values outside the clipped range are clamped, so the outliers come out as
                 // exactly 0 or 1.
                 if (val < 0) val = 0; if (val > 1) val = 1;
