@@ -126,8 +126,8 @@ namespace ConsoleApp1
                         nbpatch++;
                     }
                 }
-                int[] rmp = new int[nbpatch];
-                int[] rmp2 = new int[nbpatch];
+                int[] patchx = new int[nbpatch];
+                int[] patchy = new int[nbpatch];
                 nbpatch = 0;
                 for (y = -Hs / 2; y < HDaTa + Hs / 6; y += (Hs / 3))
                 {
@@ -137,12 +137,12 @@ namespace ConsoleApp1
                         // not all share the same seams.
                         px = random.Next(Ws / 3);
                         py = random.Next(Hs / 3);
-                        rmp2[nbpatch] = y + py;
-                        rmp[nbpatch] = x + px;
+                        patchy[nbpatch] = y + py;
+                        patchx[nbpatch] = x + px;
                         nbpatch++;
                     }
                 }
-                if (part.PatchModeShuffle) Shuffle(ref rmp, ref rmp2, nbpatch);
+                if (part.PatchModeShuffle) Shuffle(ref patchx, ref patchy, nbpatch);
                 // CumOUT stores the summed blend weight of each pixel; -1 marks a pixel that has
                 // not been written yet.
                 float[] CumOUT = new float[WHDaTa];
@@ -170,7 +170,7 @@ namespace ConsoleApp1
                     i = 0;
                     for (j = 0; j < nbpatch; j++) // Selection of patch in the mesh
                     {
-                        px = rmp[j]; py = rmp2[j];
+                        px = patchx[j]; py = patchy[j];
                         for (y = 0; y < Hs; y++)
                         {
                             z = y + py;
@@ -235,18 +235,18 @@ namespace ConsoleApp1
                             {
                                 if (part.OUTCX == false)
                                 {
-                                    float[] newnew1 = new float[WHDaTa];
+                                    float[] preview = new float[WHDaTa];
                                     // The preview divides by the current weights without changing
                                     // OUTT, so accumulation can go on.
-                                    for (x = 0; x < WHDaTa; x++) { newnew1[x] = OUTT[x]; if (CumOUT[x] > 0) newnew1[x] /= CumOUT[x]; }
-                                    fda.SaveF2F(newnew1, WDaTa, HDaTa, part.fnOUTPREV);
+                                    for (x = 0; x < WHDaTa; x++) { preview[x] = OUTT[x]; if (CumOUT[x] > 0) preview[x] /= CumOUT[x]; }
+                                    fda.SaveF2F(preview, WDaTa, HDaTa, part.fnOUTPREV);
                                 }
                                 else
                                 {
-                                    float[] newnew1 = new float[WWHDaTa];
-                                    for (x = 0; x < WHDaTa; x++) { newnew1[x] = OUTT[x]; if (CumOUT[x] > 0) newnew1[x] /= CumOUT[x]; }
-                                    for (x = WHDaTa; x < WWHDaTa; x++) { newnew1[x] = OUTT[x]; if (CumOUT[x - WHDaTa] > 0) newnew1[x] /= CumOUT[x - WHDaTa]; }
-                                    fda.SaveF2CX(newnew1, WDaTa, HDaTa, part.fnOUTPREV);
+                                    float[] preview = new float[WWHDaTa];
+                                    for (x = 0; x < WHDaTa; x++) { preview[x] = OUTT[x]; if (CumOUT[x] > 0) preview[x] /= CumOUT[x]; }
+                                    for (x = WHDaTa; x < WWHDaTa; x++) { preview[x] = OUTT[x]; if (CumOUT[x - WHDaTa] > 0) preview[x] /= CumOUT[x - WHDaTa]; }
+                                    fda.SaveF2CX(preview, WDaTa, HDaTa, part.fnOUTPREV);
                                 }
                             }
                         }
@@ -289,9 +289,9 @@ namespace ConsoleApp1
                 {
                     // For complex output the values in 0..1 are mapped to
                     // -FactorDyn/2..+FactorDyn/2. Example: FactorDyn=2 maps 0.75 to 0.5.
-                    float part_FactorDyn = (float)part.FactorDyn;
-                    float decal = part_FactorDyn / 2;
-                    for (x = 0; x < WWHDaTa; x++) OUTT[x] = OUTT[x] * part_FactorDyn - decal;
+                    float factor = (float)part.FactorDyn;
+                    float decal = factor / 2;
+                    for (x = 0; x < WWHDaTa; x++) OUTT[x] = OUTT[x] * factor - decal;
                 }
             }
             // End of operations
@@ -307,22 +307,22 @@ namespace ConsoleApp1
             int x, y, cpt;
             // Tensor shape is [1, W, H, 1] but it is indexed as [0, y, x], so this relies on
             // square patches.
-            var input11 = new DenseTensor<float>(new[] { 1, W, H, 1 });
+            var intensor = new DenseTensor<float>(new[] { 1, W, H, 1 });
             for (y = 0; y < H; y++)
-                for (x = 0; x < W; x++) input11[0, y, x] = IN[y * W + x];
+                for (x = 0; x < W; x++) intensor[0, y, x] = IN[y * W + x];
 
             var inputs = new List<NamedOnnxValue>
             {
-                NamedOnnxValue.CreateFromTensor(nameLayer1, input11)
+                NamedOnnxValue.CreateFromTensor(nameLayer1, intensor)
             };
             IDisposableReadOnlyCollection<DisposableNamedOnnxValue> results = session.Run(inputs);
             // Only the first model output is read, and it is taken as a flat array in row-major
             // order.
-            float[] testans = results.First().AsEnumerable<float>().ToArray();
+            float[] outvals = results.First().AsEnumerable<float>().ToArray();
             results.Dispose();
             for (cpt = 0; cpt < newsize; cpt++)
             {
-                OUT[cpt] = testans[cpt];
+                OUT[cpt] = outvals[cpt];
             }
         }
         private static void InferenceCX(InferenceSession session, string nameLayer1, int W, int H, float[] IN, ref float[] OUT, bool OUTCX = true)
@@ -331,17 +331,17 @@ namespace ConsoleApp1
             int x, y, cpt;
             // The leading dimension is 2, but only batch index 0 is filled, and the output is read
             // from the start of the result.
-            var input11 = new DenseTensor<float>(new[] { 2, W, H, 2 });
+            var intensor = new DenseTensor<float>(new[] { 2, W, H, 2 });
             for (y = 0; y < H; y++)
-                for (x = 0; x < W; x++) input11[0, y, x, 0] = IN[y * W + x];
+                for (x = 0; x < W; x++) intensor[0, y, x, 0] = IN[y * W + x];
             for (y = 0; y < H; y++)
-                for (x = 0; x < W; x++) input11[0, y, x, 1] = IN[newsize + y * W + x];
+                for (x = 0; x < W; x++) intensor[0, y, x, 1] = IN[newsize + y * W + x];
             var inputs = new List<NamedOnnxValue>
             {
-                NamedOnnxValue.CreateFromTensor(nameLayer1, input11)
+                NamedOnnxValue.CreateFromTensor(nameLayer1, intensor)
             };
             IDisposableReadOnlyCollection<DisposableNamedOnnxValue> results = session.Run(inputs);
-            float[] testans = results.First().AsEnumerable<float>().ToArray();
+            float[] outvals = results.First().AsEnumerable<float>().ToArray();
             results.Dispose();
             cpt = 0;
             if (OUTCX)
@@ -350,14 +350,14 @@ namespace ConsoleApp1
                 // into two consecutive planes.
                 for (y = 0; y < newsize; y++)
                 {
-                    OUT[y] = testans[cpt]; cpt++;
-                    OUT[y + newsize] = testans[cpt]; cpt++;
+                    OUT[y] = outvals[cpt]; cpt++;
+                    OUT[y + newsize] = outvals[cpt]; cpt++;
                 }
             }
             else
             {
                 // With real-only output, the first W*H values of the result are taken.
-                for (y = 0; y < newsize; y++) OUT[y] = testans[y];
+                for (y = 0; y < newsize; y++) OUT[y] = outvals[y];
             }
         }
         /// <summary>
