@@ -26,9 +26,9 @@ namespace CoreplugimFDA
             float norm = 255;
             // Byte and Int32 samples are divided by 255; float and double samples are used as they
             // are.
-            if (BufferInt[0] == 200) for (i = 0; i < WHDaTa; i++) { _IM[i] = ((float)br.ReadByte()) / norm; }
-            if (BufferInt[0] == 201) for (i = 0; i < WHDaTa; i++) { _IM[i] = ((float)br.ReadInt32()) / norm; }
-            if (BufferInt[0] == 202) for (i = 0; i < WHDaTa; i++) { _IM[i] = ((float)br.ReadSingle()); }
+            if (BufferInt[0] == 200) for (i = 0; i < WHDaTa; i++) { _IM[i] = br.ReadByte() / norm; }
+            if (BufferInt[0] == 201) for (i = 0; i < WHDaTa; i++) { _IM[i] = br.ReadInt32() / norm; }
+            if (BufferInt[0] == 202) for (i = 0; i < WHDaTa; i++) { _IM[i] = br.ReadSingle(); }
             if (BufferInt[0] == 203) for (i = 0; i < WHDaTa; i++) { _IM[i] = ((float)br.ReadDouble()); }
             if (BufferInt[0] == 204) for (i = 0; i < 2 * WHDaTa; i++) { _IM[i] = ((float)br.ReadDouble()); }
             if (BufferInt[0] == 210)
@@ -46,7 +46,7 @@ namespace CoreplugimFDA
                 {
                     valb = tb1[i]+tb2[i]+tb3[i];
                     valb /= 3;
-                    _IM[i] = ((float)valb) / norm;
+                    _IM[i] = valb / norm;
                 }
             }
 
@@ -68,31 +68,29 @@ namespace CoreplugimFDA
         {
             // Refuses to overwrite a file that another process holds open.
             if ((File.Exists(fn)) && (FileIsAccessible(fn) == false)) { Console.WriteLine("File access error."); return false; }
-            BinaryWriter br = new BinaryWriter(File.Open(fn, FileMode.Create));
-            int i, WHDaTa, BufferInt = 0;
-            BufferInt = 202; // Format 202=float
-            br.Write(BufferInt);
-            br.Write(_W); br.Write(_H);
+            BinaryWriter bw = new BinaryWriter(File.Open(fn, FileMode.Create));
+            int i, WHDaTa;
+            bw.Write(202); // Format 202=float
+            bw.Write(_W); bw.Write(_H);
             WHDaTa = _W * _H;
-            for (i = 0; i < WHDaTa; i++) br.Write(_OUT[i]);
-            br.Close();
+            for (i = 0; i < WHDaTa; i++) bw.Write(_OUT[i]);
+            bw.Close();
             return true;
 
         }
         public bool SaveF2CX(float[] _OUT, int _W, int _H, string fn)
         {
             if ((File.Exists(fn)) && (FileIsAccessible(fn) == false)) { Console.WriteLine("File access error."); return false; }
-            int i,WHDaTa, BufferInt = 0;
-            BinaryWriter br = new BinaryWriter(File.Open(fn, FileMode.Create));
+            int i, WHDaTa;
+            BinaryWriter bw = new BinaryWriter(File.Open(fn, FileMode.Create));
             // Written as doubles, two planes one after the other, in the layout LoadFDA reads for
             // format 204.
-            BufferInt = 204; // Format 204=complex
-            br.Write(BufferInt);
-            br.Write(_W); br.Write(_H);
+            bw.Write(204); // Format 204=complex
+            bw.Write(_W); bw.Write(_H);
             WHDaTa = _W * _H;
             WHDaTa *= 2;
-            for (i = 0; i < WHDaTa; i++) br.Write((double)_OUT[i]);
-            br.Close();
+            for (i = 0; i < WHDaTa; i++) bw.Write((double)_OUT[i]);
+            bw.Close();
             return true;
         }
     }
