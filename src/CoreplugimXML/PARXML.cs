@@ -51,11 +51,11 @@ namespace CoreplugimXML
         }
         public bool Init()
         {
-            string version = Path.GetFileNameWithoutExtension(System.Environment.GetCommandLineArgs()[0]);
+            string exename = Path.GetFileNameWithoutExtension(System.Environment.GetCommandLineArgs()[0]);
             fn = System.Environment.GetCommandLineArgs()[0];
             // The settings file sits in the program's own folder, whatever the path separator.
             fn = Path.GetDirectoryName(Path.GetFullPath(fn));
-            fn = Path.Combine(fn, version + "PAR.xml");
+            fn = Path.Combine(fn, exename + "PAR.xml");
             return true;
         }
         public bool Read()
@@ -115,7 +115,7 @@ namespace CoreplugimXML
                 XmlAttributeCollection elemAttrCol = elem.Attributes;
                 // A missing tag or attribute gives an empty string, which the numeric readers turn
                 // into 0 and the bool reader into false.
-                if (elemAttrCol[AttributeName] != null) value = elemAttrCol[AttributeName].Value.ToString();
+                if (elemAttrCol[AttributeName] != null) value = elemAttrCol[AttributeName].Value;
             }
             catch (Exception) { }
 
@@ -156,10 +156,10 @@ namespace CoreplugimXML
         {
             try
             {
-                FileInfo fn2 = new FileInfo(fn);
+                FileInfo finfo = new FileInfo(fn);
                 // Opening with FileShare.None fails while another process has the file open, which
                 // is how a locked file is detected.
-                fn2.Open(FileMode.Open, FileAccess.Read, FileShare.None).Close();
+                finfo.Open(FileMode.Open, FileAccess.Read, FileShare.None).Close();
             }
             catch (Exception) { return false; }
             return true;
